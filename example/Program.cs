@@ -41,7 +41,7 @@ namespace DoomBanditMod.Example
             skins[1].Apply(model);
             foreach (SkinnedMeshRenderer renderer in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                Console.WriteLine($"{renderer.name}: mesh {renderer.sharedMesh?.name}, material {renderer.sharedMaterial?.name} {renderer.sharedMaterial?.shader.name}");
+                Console.WriteLine($"{renderer.name}: mesh {renderer.sharedMesh?.name ?? "none"}, material {renderer.sharedMaterial?.name ?? "none"} {renderer.sharedMaterial?.shader.name}");
             }
             foreach (DynamicBone dynamicBone in model.GetComponentsInChildren<DynamicBone>(true))
             {
