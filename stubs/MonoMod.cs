@@ -17,6 +17,7 @@ namespace MonoMod.RuntimeDetour
         private static bool callingOriginal;
 
         private readonly MethodBase from;
+        private Delegate orig;
 
         public Hook(MethodBase from, Delegate to)
         {
@@ -28,6 +29,15 @@ namespace MonoMod.RuntimeDetour
 
         public void Apply()
         {
+            Action<object[]> callOriginal = delegate (object[] args)
+            {
+                callingOriginal = true;
+                from.Invoke(args[0], args.Skip(1).ToArray());
+            };
+            Type origType = Target.Method.GetParameters()[0].ParameterType;
+            ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
+            Expression arguments = Expression.NewArrayInit(typeof(object), parameters.Select(parameter => Expression.Convert(parameter, typeof(object))));
+            orig = Expression.Lambda(origType, Expression.Invoke(Expression.Constant(callOriginal), arguments), parameters).Compile();
             applied[from] = this;
             harmony.Patch(from, new HarmonyMethod(typeof(Hook).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic)));
         }
@@ -45,17 +55,8 @@ namespace MonoMod.RuntimeDetour
                 callingOriginal = false;
                 return true;
             }
-            Delegate hook = applied[__originalMethod].Target;
-            Action<object[]> callOriginal = delegate (object[] args)
-            {
-                callingOriginal = true;
-                __originalMethod.Invoke(args[0], args.Skip(1).ToArray());
-            };
-            Type origType = hook.Method.GetParameters()[0].ParameterType;
-            ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
-            Expression arguments = Expression.NewArrayInit(typeof(object), parameters.Select(parameter => Expression.Convert(parameter, typeof(object))));
-            Delegate orig = Expression.Lambda(origType, Expression.Invoke(Expression.Constant(callOriginal), arguments), parameters).Compile();
-            hook.DynamicInvoke(new object[] { orig, __instance }.Concat(__args).ToArray());
+            Hook hook = applied[__originalMethod];
+            hook.Target.DynamicInvoke(new object[] { hook.orig, __instance }.Concat(__args).ToArray());
             return false;
         }
     }
